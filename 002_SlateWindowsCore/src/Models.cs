@@ -67,3 +67,56 @@ public sealed record SlateChatMessagesListResponse
 {
     public IReadOnlyList<SlateChatMessageItem> Items { get; init; } = Array.Empty<SlateChatMessageItem>();
 }
+
+public sealed record SlateApiOrganization(string Id, string? Slug, string? Name);
+
+public sealed record SlateApiWorkspace(string Id, string? Slug, string? Name, string? OrganizationId);
+
+public sealed record SlateApiBoard
+{
+    public string Id { get; init; } = "";
+}
+
+/// <summary>
+/// The lists stay null when the server leaves them out.
+/// </summary>
+public sealed record SlateMeResponse
+{
+    public IReadOnlyList<SlateApiOrganization>? Organizations { get; init; }
+    public IReadOnlyList<SlateApiWorkspace>? Workspaces { get; init; }
+    public SlateApiOrganization? ActiveOrganization { get; init; }
+    public SlateApiWorkspace? ActiveWorkspace { get; init; }
+}
+
+public sealed record SlateHomeFeedItem
+{
+    public string Id { get; init; } = "";
+    public string? Title { get; init; }
+    public string? Status { get; init; }
+    public string? Body { get; init; }
+    public string? Subtitle { get; init; }
+    public string? Kind { get; init; }
+    public string? Priority { get; init; }
+    public string? Href { get; init; }
+}
+
+public sealed record SlateHomeFeedResponse
+{
+    public IReadOnlyList<SlateHomeFeedItem> Items { get; init; } = Array.Empty<SlateHomeFeedItem>();
+    public IReadOnlyList<SlateHomeFeedItem> FlattenedItems { get; init; } = Array.Empty<SlateHomeFeedItem>();
+}
+
+public sealed record SlateNotificationItem
+{
+    public string Id { get; init; } = "";
+    public string? Title { get; init; }
+    public string? Status { get; init; }
+    public string? Body { get; init; }
+    public string? Category { get; init; }
+    public string? Priority { get; init; }
+}
+
+public sealed record SlateNotificationsListResponse
+{
+    public IReadOnlyList<SlateNotificationItem> Items { get; init; } = Array.Empty<SlateNotificationItem>();
+}

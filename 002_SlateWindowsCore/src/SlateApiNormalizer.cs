@@ -48,7 +48,7 @@ public sealed class SlateApiNormalizer
         // A single Board takes precedence; otherwise the first of Boards is used, and the id stays
         // null when both are absent, in which case Compact drops the boardId key.
         var boardId = response.Board?.Id ?? response.Boards.FirstOrDefault()?.Id;
-        var lists = response.Lists.Select(list => new SlateRecord(list.Id, SlateRecordKind.Project, workspace, list.Title ?? list.Id, list.Status ?? "active", "", Compact(new Dictionary<string, string>
+        var lists = response.Lists.Select(list => new SlateRecord(list.Id, SlateRecordKind.TaskList, workspace, list.Title ?? list.Id, list.Status ?? "active", "", Compact(new Dictionary<string, string>
         {
             ["serverId"] = list.Id,
             ["boardId"] = list.BoardId ?? boardId,
@@ -59,7 +59,7 @@ public sealed class SlateApiNormalizer
         })));
         // Revision is written both as the current revision and as the expected revision, so a
         // later local edit carries the revision it was based on.
-        var tasks = response.Tasks.Select(task => new SlateRecord(task.Id, SlateRecordKind.Task, workspace, task.Title ?? task.Id, task.Status ?? "open", task.Description ?? "", Compact(new Dictionary<string, string>
+        var tasks = response.Tasks.Select(task => new SlateRecord(task.Id, SlateRecordKind.TaskCard, workspace, task.Title ?? task.Id, task.Status ?? "open", task.Description ?? "", Compact(new Dictionary<string, string>
         {
             ["serverId"] = task.Id,
             ["boardId"] = task.BoardId ?? boardId,

@@ -22,3 +22,5 @@ public interface ISlateTokenStore
     Task<SlateSessionTokens?> ReadAsync(CancellationToken cancellationToken = default);
     Task ClearAsync(CancellationToken cancellationToken = default);
 }
+
+public sealed record SlateHttpResponse(int StatusCode, string Body, IReadOnlyDictionary<string, string> Headers);

@@ -15,3 +15,21 @@ public sealed record SlateSessionTokens(
 public sealed record LocalMcpToolRequest(
     string Tool,
     IReadOnlyDictionary<string, string> Arguments);
+
+/// <summary>
+/// The slugs name the local folders; the server ids may be null when the API did not give them.
+/// </summary>
+public sealed record SlateWorkspaceRef(
+    string OrganizationSlug,
+    string WorkspaceSlug,
+    string? OrganizationId,
+    string? WorkspaceId);
+
+public sealed record SlateRecord(
+    string Id,
+    SlateRecordKind Kind,
+    SlateWorkspaceRef Workspace,
+    string Title,
+    string Status,
+    string Body,
+    IReadOnlyDictionary<string, string>? FrontMatter);
