@@ -1,0 +1,31 @@
+using Slate.Windows.Core;
+
+namespace Slate.Windows.Core.Tests;
+
+public sealed class SignInTests
+{
+    [Fact]
+    public async Task DesktopCodeExchangeGivesSessionTokensThatTheApiAccepts()
+    {
+        await using var stub = await StubServer.StartAsync();
+        var code = await stub.BrowserSignInCodeAsync();
+        var tokens = await stub.Auth().ExchangeDesktopCodeAsync(code, "WindowsDesktop", "0.1.0.3");
+        Assert.Equal(("user-ada", "ada@example.test"), (tokens.UserId, tokens.Email));
+        Assert.True(tokens.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(59));
+
+        var me = await stub.Client(tokens.IdToken).FetchAsync<SlateMeResponse>("/api/v1/me");
+        Assert.Equal(["org-acme", "org-bravo"], me.Organizations!.Select(o => o.Id));
+
+        Assert.Equal(401, (await Assert.ThrowsAsync<SlateApiException>(() => stub.Auth().ExchangeDesktopCodeAsync(code, "WindowsDesktop", "0.1.0.3"))).StatusCode);
+        await Assert.ThrowsAsync<SlateApiException>(() => stub.Auth().ExchangeDesktopCodeAsync("made-up", "WindowsDesktop", "0.1.0.3"));
+        var offline = new SlateApiClient(stub.BaseUri, _ => Task.FromResult<string?>(null), new UnreachableTransport());
+        Assert.Equal(401, (await Assert.ThrowsAsync<SlateApiException>(() => offline.FetchAsync<SlateMeResponse>("/api/v1/me"))).StatusCode);
+        Assert.Equal(401, (await Assert.ThrowsAsync<SlateApiException>(() => stub.Client("id-forged").FetchAsync<SlateMeResponse>("/api/v1/me"))).StatusCode);
+    }
+
+    private sealed class UnreachableTransport : ISlateHttpTransport
+    {
+        public Task<SlateHttpResponse> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("No request may be sent without a token.");
+    }
+}
