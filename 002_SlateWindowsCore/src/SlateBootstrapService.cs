@@ -50,6 +50,7 @@ public sealed class SlateBootstrapService
         if (board is not null) records.AddRange(normalizer.BoardRecords(board, workspace));
         if (chatThreads is not null)
         {
+            records.AddRange(normalizer.ChatThreadRecords(chatThreads, workspace));
             foreach (var thread in chatThreads.Items)
             {
                 // Each thread gets its own request, so a failing thread skips only its messages.

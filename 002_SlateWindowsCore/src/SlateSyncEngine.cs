@@ -114,11 +114,17 @@ public sealed class SlateSyncEngine
                     record.FrontMatter?.GetValueOrDefault("stage") ?? record.FrontMatter?.GetValueOrDefault("list"),
                     record.FrontMatter?.GetValueOrDefault("listId"),
                     record.FrontMatter?.GetValueOrDefault("priority")));
-            return await api.SendJsonAsync(
+            var patched = await api.SendJsonAsync(
                 $"/api/v1/tasks/{Uri.EscapeDataString(serverId)}",
                 HttpMethod.Patch,
                 update,
                 cancellationToken: cancellationToken);
+            // The new revision is stamped too, so the next PATCH of this card expects it.
+            if (patched.StatusCode is >= 200 and <= 299)
+            {
+                await TryStampServerMetadataAsync(SlateRecordKind.TaskCard, operation.RecordId, patched.Body, cancellationToken);
+            }
+            return patched;
         }
 
         var create = new SlateCreateTaskRequest(
@@ -192,8 +198,9 @@ public sealed class SlateSyncEngine
         var threadId = record.FrontMatter?.GetValueOrDefault("threadId") ?? "general";
         var organizationId = workspace.OrganizationId ?? record.FrontMatter?.GetValueOrDefault("organizationId") ?? "";
         var workspaceId = workspace.WorkspaceId ?? record.FrontMatter?.GetValueOrDefault("workspaceId");
-        // Falls back to the operation id so a retried operation sends the same client message id.
-        var clientMessageId = record.FrontMatter?.GetValueOrDefault("clientMessageId") ?? operation.Id;
+        // Falls back to the record id, so a retried operation sends the same client message id and
+        // the server's echo is stored under the same local id on the next bootstrap.
+        var clientMessageId = record.FrontMatter?.GetValueOrDefault("clientMessageId") ?? operation.RecordId;
         var request = new SlateCreateChatMessageRequest(organizationId, workspaceId, clientMessageId, record.Body);
         var resp = await api.SendJsonAsync(
             $"/api/v1/chat/threads/{Uri.EscapeDataString(threadId)}/messages",
