@@ -23,8 +23,14 @@ public sealed partial class MainWindow : Window
     private string? _mcpSessionToken;
     private readonly ISlateTokenStore _tokenStore = new WindowsCredentialTokenStore();
     /// <summary>
+    /// The Slate API and Firebase identity toolkit addresses; SLATE_API_URL and SLATE_IDENTITY_URL
+    /// point the window at another server, such as stubs/SlateApiStub.
+    /// </summary>
+    private static readonly Uri ApiBaseUri = new(Environment.GetEnvironmentVariable("SLATE_API_URL") ?? "https://api.example");
+    private static readonly Uri? IdentityToolkitUri = Environment.GetEnvironmentVariable("SLATE_IDENTITY_URL") is { } identity ? new Uri(identity) : null;
+    /// <summary>
     /// These values must match the nav buttons' Tag strings. Any value not matched in the switches
-    /// is treated as Page.
+    /// is treated as FeedItem.
     /// </summary>
     private string currentSurface = "Home";
     private Button? selectedNavButton;
@@ -122,7 +128,7 @@ public sealed partial class MainWindow : Window
     {
         // The browser sign-in needs no token, so the API client's provider always returns null.
         var client = new DesktopAuthClient(
-            new SlateApiClient(new Uri("https://api.example"), ct => Task.FromResult<string?>(null), new HttpClientSlateTransport(new HttpClient())),
+            new SlateApiClient(ApiBaseUri, ct => Task.FromResult<string?>(null), new HttpClientSlateTransport(new HttpClient())),
             new HttpClientSlateTransport(new HttpClient()));
         var uri = client.CreateBrowserSignInUri("slate-windows");
         await Launcher.LaunchUriAsync(uri);
@@ -148,13 +154,13 @@ public sealed partial class MainWindow : Window
             ContentPanel.Children.Clear();
             StatusText.Text = $"Bootstrapped {result.RecordsWritten} records for {result.Workspace.WorkspaceSlug}.";
             // The router is built for one workspace, so the agent server is replaced on a
-            // workspace change. It reuses the same session token, so a connected agent's token
-            // still matches.
+            // workspace change. It reuses the same port and session token, so a connected agent's
+            // address and token still match.
             if (mcpServer != null && _mcpSessionToken != null)
             {
                 mcpServer.Dispose();
                 var router = new LocalMcpRouter(store, currentWorkspace, _mcpSessionToken);
-                mcpServer = new LocalMcpServer(router);
+                mcpServer = new LocalMcpServer(router, mcpServer.Port);
                 mcpServer.Start();
             }
             RefreshWorkspaceChrome();
@@ -173,7 +179,7 @@ public sealed partial class MainWindow : Window
         // The token is read on each request, so a sign-in after this client was made still
         // applies. It yields null when no session is saved.
         Func<CancellationToken, Task<string?>> accessToken = async ct => (await _tokenStore.ReadAsync(ct))?.IdToken;
-        return new SlateApiClient(new Uri("https://api.example"), accessToken, new HttpClientSlateTransport(new HttpClient()));
+        return new SlateApiClient(ApiBaseUri, accessToken, new HttpClientSlateTransport(new HttpClient()));
     }
 
     private async void OnSaveEditRecord(object sender, RoutedEventArgs e)
@@ -191,13 +197,13 @@ public sealed partial class MainWindow : Window
             }
             var kind = currentSurface switch
             {
-                "Chat" => SlateRecordKind.Chat,
+                "Chat" => SlateRecordKind.ChatMessage,
                 "Notifications" => SlateRecordKind.Notification,
-                "Board" => SlateRecordKind.BoardCard,
-                _ => SlateRecordKind.Page
+                "Board" => SlateRecordKind.TaskCard,
+                _ => SlateRecordKind.FeedItem
             };
             var frontMatter = new Dictionary<string, string>(StringComparer.Ordinal) { ["source"] = "shell" };
-            if (kind == SlateRecordKind.Chat)
+            if (kind == SlateRecordKind.ChatMessage)
             {
                 frontMatter["threadId"] = _currentChatThread;
             }
@@ -216,7 +222,7 @@ public sealed partial class MainWindow : Window
                     // survive. Only source is forced to "shell", and threadId is filled only when
                     // absent.
                     frontMatter = new Dictionary<string, string>(existing.FrontMatter, StringComparer.Ordinal) { ["source"] = "shell" };
-                    if (kind == SlateRecordKind.Chat && !frontMatter.ContainsKey("threadId"))
+                    if (kind == SlateRecordKind.ChatMessage && !frontMatter.ContainsKey("threadId"))
                     {
                         frontMatter["threadId"] = _currentChatThread;
                     }
@@ -243,8 +249,9 @@ public sealed partial class MainWindow : Window
         try
         {
             var client = new DesktopAuthClient(
-                new SlateApiClient(new Uri("https://api.example"), _ => Task.FromResult<string?>(null), new HttpClientSlateTransport(new HttpClient())),
-                new HttpClientSlateTransport(new HttpClient()));
+                new SlateApiClient(ApiBaseUri, _ => Task.FromResult<string?>(null), new HttpClientSlateTransport(new HttpClient())),
+                new HttpClientSlateTransport(new HttpClient()),
+                IdentityToolkitUri);
             var session = await client.ExchangeDesktopCodeAsync(code, "WindowsDesktop", "0.1.0.3");
             await _tokenStore.SaveAsync(session);
             StatusText.Text = "Sign-in complete.";
@@ -373,13 +380,13 @@ public sealed partial class MainWindow : Window
             var id = "local-" + LocalSlateStore.ShortId();
             var kind = currentSurface switch
             {
-                "Chat" => SlateRecordKind.Chat,
+                "Chat" => SlateRecordKind.ChatMessage,
                 "Notifications" => SlateRecordKind.Notification,
-                "Board" => SlateRecordKind.BoardCard,
-                _ => SlateRecordKind.Page
+                "Board" => SlateRecordKind.TaskCard,
+                _ => SlateRecordKind.FeedItem
             };
             var frontMatter = new Dictionary<string, string> { ["source"] = "shell" };
-            if (kind == SlateRecordKind.Chat)
+            if (kind == SlateRecordKind.ChatMessage)
             {
                 frontMatter["threadId"] = _currentChatThread;
             }
@@ -450,11 +457,11 @@ public sealed partial class MainWindow : Window
     {
         IReadOnlyList<SlateRecord> records = currentSurface switch
         {
-            "Board" => await store.ReadRecordsAsync(SlateRecordKind.BoardCard, currentWorkspace),
-            "Chat" => await store.ReadRecordsAsync(SlateRecordKind.Chat, currentWorkspace),
+            "Board" => await store.ReadRecordsAsync(SlateRecordKind.TaskCard, currentWorkspace),
+            "Chat" => await store.ReadRecordsAsync(SlateRecordKind.ChatMessage, currentWorkspace),
             "Notifications" => await store.ReadRecordsAsync(SlateRecordKind.Notification, currentWorkspace),
             "Folder" => Array.Empty<SlateRecord>(),
-            _ => await store.ReadRecordsAsync(SlateRecordKind.Page, currentWorkspace)
+            _ => await store.ReadRecordsAsync(SlateRecordKind.FeedItem, currentWorkspace)
         };
 
         if (currentSurface == "Folder")
@@ -559,7 +566,7 @@ public sealed partial class MainWindow : Window
         {
             // Must produce the same title format as CreateRecordCard, or updated cards would read
             // differently from new ones.
-            title.Text = record.Kind == SlateRecordKind.Chat && record.FrontMatter != null && record.FrontMatter.TryGetValue("threadId", out var th) && !string.IsNullOrWhiteSpace(th)
+            title.Text = record.Kind == SlateRecordKind.ChatMessage && record.FrontMatter != null && record.FrontMatter.TryGetValue("threadId", out var th) && !string.IsNullOrWhiteSpace(th)
                 ? $"[Chat/{th}] {record.Title}"
                 : $"[{record.Kind}] {record.Title}";
         }
@@ -587,7 +594,7 @@ public sealed partial class MainWindow : Window
         var stack = new StackPanel { Spacing = 6 };
         stack.Children.Add(new TextBlock
         {
-            Text = record.Kind == SlateRecordKind.Chat && record.FrontMatter != null && record.FrontMatter.TryGetValue("threadId", out var th) && !string.IsNullOrWhiteSpace(th)
+            Text = record.Kind == SlateRecordKind.ChatMessage && record.FrontMatter != null && record.FrontMatter.TryGetValue("threadId", out var th) && !string.IsNullOrWhiteSpace(th)
                 ? $"[Chat/{th}] {record.Title}"
                 : $"[{record.Kind}] {record.Title}",
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
@@ -724,7 +731,7 @@ public sealed partial class MainWindow : Window
         {
             mcpServer.Dispose();
             var router = new LocalMcpRouter(store, currentWorkspace, _mcpSessionToken);
-            mcpServer = new LocalMcpServer(router);
+            mcpServer = new LocalMcpServer(router, mcpServer.Port);
             mcpServer.Start();
         }
         // Bootstrap the new workspace from cloud so cards and data come along (not just header name change)

@@ -17,7 +17,7 @@ public sealed class LocalMcpServerTests
         await store.BootstrapAsync();
         var token = Guid.NewGuid().ToString("N");
         // Started as MainWindow.OnToggleAgentMode does.
-        using var server = new LocalMcpServer(new LocalMcpRouter(store, new SlateWorkspaceRef("acme", "main", "org-1", "ws-1"), token));
+        var server = new LocalMcpServer(new LocalMcpRouter(store, new SlateWorkspaceRef("acme", "main", "org-1", "ws-1"), token));
         server.Start();
         using var http = new HttpClient();
 
@@ -51,5 +51,12 @@ public sealed class LocalMcpServerTests
 
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("get_record", new() { ["token"] = token })).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("delete_everything", new() { ["token"] = token })).Status);
+
+        // A workspace switch restarts it on the same port with the same token, as MainWindow does.
+        server.Dispose();
+        using var restarted = new LocalMcpServer(new LocalMcpRouter(store, new SlateWorkspaceRef("bravo", "club", "org-2", "ws-2"), token), server.Port);
+        restarted.Start();
+        Assert.Equal("bravo/club", (await Call("workspace_status", new())).Body.GetProperty("message").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await Call("list_records", new() { ["token"] = token })).Status);
     }
 }
