@@ -73,20 +73,16 @@ public static class SlateApiStubApp
         {
             lock (gate)
             {
-                var workspaces = Workspaces(state).Select(Summary).ToArray();
-                return Results.Ok(new JsonObject
-                {
-                    ["organizations"] = state["organizations"]!.DeepClone(),
-                    ["workspaces"] = new JsonArray(workspaces),
-                    ["activeOrganization"] = state["organizations"]!.AsArray().FirstOrDefault(o => (string?)o!["id"] == (string?)state["activeOrganizationId"])?.DeepClone(),
-                    ["activeWorkspace"] = Workspaces(state).FirstOrDefault(w => (string?)w["id"] == (string?)state["activeWorkspaceId"]) is { } active ? Summary(active) : null
-                });
+                var me = Navigation(state);
+                me["activeOrganization"] = state["organizations"]!.AsArray().FirstOrDefault(o => (string?)o!["id"] == (string?)state["activeOrganizationId"])?.DeepClone();
+                me["activeWorkspace"] = Workspaces(state).FirstOrDefault(w => (string?)w["id"] == (string?)state["activeWorkspaceId"]) is { } active ? Summary(active) : null;
+                return Results.Ok(me);
             }
         });
 
         api.MapGet("/navigation", () =>
         {
-            lock (gate) return Results.Ok(new JsonObject { ["organizations"] = state["organizations"]!.DeepClone(), ["workspaces"] = new JsonArray(Workspaces(state).Select(Summary).ToArray()) });
+            lock (gate) return Results.Ok(Navigation(state));
         });
 
         api.MapGet("/home/feed", (string? organizationId, string? workspaceId) => InWorkspace(organizationId, workspaceId, workspace =>
@@ -215,6 +211,15 @@ public static class SlateApiStubApp
         copy["threadId"] = threadId;
         return copy;
     }
+
+    /// <summary>
+    /// The user's organizations and workspaces.
+    /// </summary>
+    private static JsonObject Navigation(JsonObject state) => new()
+    {
+        ["organizations"] = state["organizations"]!.DeepClone(),
+        ["workspaces"] = new JsonArray(Workspaces(state).Select(Summary).ToArray())
+    };
 
     private static IEnumerable<JsonObject> Workspaces(JsonObject state) => state["workspaces"]!.AsArray().Select(w => w!.AsObject());
 

@@ -18,14 +18,10 @@ public sealed class SignInTests
 
         Assert.Equal(401, (await Assert.ThrowsAsync<SlateApiException>(() => stub.Auth().ExchangeDesktopCodeAsync(code, "WindowsDesktop", "0.1.0.3"))).StatusCode);
         await Assert.ThrowsAsync<SlateApiException>(() => stub.Auth().ExchangeDesktopCodeAsync("made-up", "WindowsDesktop", "0.1.0.3"));
-        var offline = new SlateApiClient(stub.BaseUri, _ => Task.FromResult<string?>(null), new UnreachableTransport());
-        Assert.Equal(401, (await Assert.ThrowsAsync<SlateApiException>(() => offline.FetchAsync<SlateMeResponse>("/api/v1/me"))).StatusCode);
+        var transport = new RecordingTransport(new SlateHttpResponse(200, "{}", new Dictionary<string, string>()));
+        var tokenless = new SlateApiClient(stub.BaseUri, _ => Task.FromResult<string?>(null), transport);
+        Assert.Equal(401, (await Assert.ThrowsAsync<SlateApiException>(() => tokenless.FetchAsync<SlateMeResponse>("/api/v1/me"))).StatusCode);
+        Assert.Null(transport.Request);
         Assert.Equal(401, (await Assert.ThrowsAsync<SlateApiException>(() => stub.Client("id-forged").FetchAsync<SlateMeResponse>("/api/v1/me"))).StatusCode);
-    }
-
-    private sealed class UnreachableTransport : ISlateHttpTransport
-    {
-        public Task<SlateHttpResponse> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("No request may be sent without a token.");
     }
 }
