@@ -254,6 +254,7 @@ public sealed partial class MainWindow : Window
                 IdentityToolkitUri);
             var session = await client.ExchangeDesktopCodeAsync(code, "WindowsDesktop", "0.1.0.3");
             await _tokenStore.SaveAsync(session);
+            AuthText.Text = $"Signed in ({session.Email ?? session.UserId})";
             StatusText.Text = "Sign-in complete.";
         }
         catch (Exception ex)
