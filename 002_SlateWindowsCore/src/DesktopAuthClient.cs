@@ -27,13 +27,12 @@ public sealed class DesktopAuthClient
 
     public async Task<SlateSessionTokens> ExchangeDesktopCodeAsync(string code, string deviceName, string appVersion, CancellationToken cancellationToken = default)
     {
-        var exchange = EnsureSuccess(await api.SendJsonAsync(
+        var desktop = SlateApiClient.Decode<SlateDesktopExchangeResponse>(await api.SendJsonAsync(
             "/api/v1/auth/desktop/exchange",
             HttpMethod.Post,
             new SlateDesktopExchangeRequest(code, DeviceName: deviceName, AppVersion: appVersion),
             requireToken: false,
             cancellationToken: cancellationToken));
-        var desktop = Decode<SlateDesktopExchangeResponse>(exchange);
 
         // The identity toolkit's method name holds a colon, so the address is joined as text.
         var signInUri = new Uri($"{identityToolkitUri.ToString().TrimEnd('/')}/accounts:signInWithCustomToken?key={Uri.EscapeDataString(desktop.Firebase.ApiKey)}");
@@ -41,14 +40,8 @@ public sealed class DesktopAuthClient
         {
             Content = new StringContent(JsonSerializer.Serialize(new { token = desktop.CustomToken, returnSecureToken = true }, SlateJson.Options), Encoding.UTF8, "application/json")
         };
-        var firebase = Decode<FirebaseCustomTokenExchangeResponse>(EnsureSuccess(await transport.SendAsync(request, cancellationToken)));
+        var firebase = SlateApiClient.Decode<FirebaseCustomTokenExchangeResponse>(await transport.SendAsync(request, cancellationToken));
         var expiresAt = DateTimeOffset.UtcNow.AddSeconds(double.Parse(firebase.ExpiresIn, CultureInfo.InvariantCulture));
         return new SlateSessionTokens(firebase.IdToken, firebase.RefreshToken, expiresAt, firebase.LocalId, firebase.Email!);
     }
-
-    private static SlateHttpResponse EnsureSuccess(SlateHttpResponse response) =>
-        response.StatusCode is >= 200 and <= 299 ? response : throw new SlateApiException(response.StatusCode, response.Body);
-
-    private static T Decode<T>(SlateHttpResponse response) =>
-        JsonSerializer.Deserialize<T>(response.Body, SlateJson.Options) ?? throw new SlateApiException(500, "Slate response could not be decoded.");
 }

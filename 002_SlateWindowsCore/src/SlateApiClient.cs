@@ -108,6 +108,11 @@ public sealed class SlateApiClient
     public async Task<T> FetchAsync<T>(string path, IReadOnlyDictionary<string, string>? query = null, CancellationToken cancellationToken = default)
     {
         var response = await SendAsync(path, null, query, null, true, cancellationToken);
+        return Decode<T>(response);
+    }
+
+    internal static T Decode<T>(SlateHttpResponse response)
+    {
         // Any status outside 2xx throws, and the raw response body becomes the exception message.
         if (response.StatusCode is < 200 or >= 300)
         {
