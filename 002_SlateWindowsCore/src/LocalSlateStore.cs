@@ -119,15 +119,7 @@ public sealed class LocalSlateStore
         await _mutationLock.WaitAsync(cancellationToken);
         try
         {
-            EnsureWorkspace(record.Workspace);
-            var relativePath = RelativeRecordPath(record);
-            var absolutePath = Path.Combine(RootPath, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(absolutePath)!);
-            var rendered = Render(record);
-            await File.WriteAllTextAsync(absolutePath, rendered, Encoding.UTF8, cancellationToken);
-            // The file written to disk and the base snapshot hold the same rendered text, so later
-            // conflicts compare against exactly what the server sent.
-            await WriteBaseSnapshotAsync(record.Kind, record.Id, rendered, cancellationToken);
+            await WriteServerRecordCoreAsync(record, cancellationToken);
         }
         finally
         {
@@ -135,30 +127,51 @@ public sealed class LocalSlateStore
         }
     }
 
+    private async Task WriteServerRecordCoreAsync(SlateRecord record, CancellationToken cancellationToken)
+    {
+        EnsureWorkspace(record.Workspace);
+        var relativePath = RelativeRecordPath(record);
+        var absolutePath = Path.Combine(RootPath, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(absolutePath)!);
+        var rendered = Render(record);
+        await File.WriteAllTextAsync(absolutePath, rendered, Encoding.UTF8, cancellationToken);
+        // The file written to disk and the base snapshot hold the same rendered text, so later
+        // conflicts compare against exactly what the server sent.
+        await WriteBaseSnapshotAsync(record.Kind, record.Id, rendered, cancellationToken);
+    }
+
     public async Task<SlateConflict> WriteServerRecordPreservingLocalAsync(SlateRecord record, CancellationToken cancellationToken = default)
     {
         // A server copy never overwrites a record that still has a pending local operation and a
         // non-empty local file. The base, local and server texts are set aside as a conflict, and
         // the local file is left untouched.
-        if (await HasPendingOperationAsync(record.Kind, record.Id, cancellationToken))
+        await _mutationLock.WaitAsync(cancellationToken);
+        try
         {
-            var local = await ReadRecordTextAsync(record.Kind, record.Id, record.Workspace, cancellationToken);
-            if (!string.IsNullOrEmpty(local))
+            if (await HasPendingOperationAsync(record.Kind, record.Id, cancellationToken))
             {
-                // If no base snapshot exists yet, for example the record was created locally and
-                // never synced, the conflict records an empty base.
-                var baseText = await ReadBaseSnapshotAsync(record.Kind, record.Id, cancellationToken) ?? "";
-                var server = Render(record);
-                return await CreateConflictAsync(record.Kind, record.Id, "pending_local_operation", baseText, local, server, cancellationToken);
+                var local = await ReadRecordTextAsync(record.Kind, record.Id, record.Workspace, cancellationToken);
+                if (!string.IsNullOrEmpty(local))
+                {
+                    // If no base snapshot exists yet, for example the record was created locally and
+                    // never synced, the conflict records an empty base.
+                    var baseText = await ReadBaseSnapshotAsync(record.Kind, record.Id, cancellationToken) ?? "";
+                    var server = Render(record);
+                    return await CreateConflictCoreAsync(record.Kind, record.Id, "pending_local_operation", baseText, local, server, cancellationToken);
+                }
             }
-        }
 
-        // This check and the write are not done under one lock hold. An operation appended between
-        // them is not seen here.
-        await WriteServerRecordAsync(record, cancellationToken);
-        // Returns null when the server copy was written with no conflict, despite the non-nullable
-        // return type. Callers have to check for null.
-        return null!;
+            // The check and the write are done under one lock hold, so no local write lands
+            // between them.
+            await WriteServerRecordCoreAsync(record, cancellationToken);
+            // Returns null when the server copy was written with no conflict, despite the
+            // non-nullable return type. Callers have to check for null.
+            return null!;
+        }
+        finally
+        {
+            _mutationLock.Release();
+        }
     }
 
     public async Task<IReadOnlyList<SlateRecord>> ReadRecordsAsync(SlateRecordKind kind, SlateWorkspaceRef workspace, CancellationToken cancellationToken = default)
@@ -409,31 +422,43 @@ public sealed class LocalSlateStore
         await _mutationLock.WaitAsync(cancellationToken);
         try
         {
-            // The timestamp prefix makes conflict ids sort chronologically by name, e.g.
-            // "20250101120000-a1b2c3d4e5f6".
-            var id = $"{DateTimeOffset.UtcNow:yyyyMMddHHmmss}-{ShortId()}";
-            // Conflict folders are grouped by kind and record. The timestamp plus random id lets
-            // repeated conflicts on one record each get their own folder.
-            var relativeDirectory = Path.Combine(".slate", "conflicts", KindValue(recordKind), SafeSegment(recordId), id);
-            var directory = Path.Combine(RootPath, relativeDirectory);
-            Directory.CreateDirectory(directory);
-            await File.WriteAllTextAsync(Path.Combine(directory, "base.md"), @base, Encoding.UTF8, cancellationToken);
-            await File.WriteAllTextAsync(Path.Combine(directory, "local.md"), local, Encoding.UTF8, cancellationToken);
-            await File.WriteAllTextAsync(Path.Combine(directory, "server.md"), server, Encoding.UTF8, cancellationToken);
-            var conflict = new SlateConflict(
-                id,
-                recordKind,
-                recordId,
-                reason,
-                DateTimeOffset.UtcNow,
-                relativeDirectory.Replace(Path.DirectorySeparatorChar, '/'));
-            await WriteJsonAsync(Path.Combine(directory, "conflict.json"), conflict, cancellationToken);
-            return conflict;
+            return await CreateConflictCoreAsync(recordKind, recordId, reason, @base, local, server, cancellationToken);
         }
         finally
         {
             _mutationLock.Release();
         }
+    }
+
+    private async Task<SlateConflict> CreateConflictCoreAsync(
+        SlateRecordKind recordKind,
+        string recordId,
+        string reason,
+        string? @base,
+        string local,
+        string server,
+        CancellationToken cancellationToken)
+    {
+        // The timestamp prefix makes conflict ids sort chronologically by name, e.g.
+        // "20250101120000-a1b2c3d4e5f6".
+        var id = $"{DateTimeOffset.UtcNow:yyyyMMddHHmmss}-{ShortId()}";
+        // Conflict folders are grouped by kind and record. The timestamp plus random id lets
+        // repeated conflicts on one record each get their own folder.
+        var relativeDirectory = Path.Combine(".slate", "conflicts", KindValue(recordKind), SafeSegment(recordId), id);
+        var directory = Path.Combine(RootPath, relativeDirectory);
+        Directory.CreateDirectory(directory);
+        await File.WriteAllTextAsync(Path.Combine(directory, "base.md"), @base, Encoding.UTF8, cancellationToken);
+        await File.WriteAllTextAsync(Path.Combine(directory, "local.md"), local, Encoding.UTF8, cancellationToken);
+        await File.WriteAllTextAsync(Path.Combine(directory, "server.md"), server, Encoding.UTF8, cancellationToken);
+        var conflict = new SlateConflict(
+            id,
+            recordKind,
+            recordId,
+            reason,
+            DateTimeOffset.UtcNow,
+            relativeDirectory.Replace(Path.DirectorySeparatorChar, '/'));
+        await WriteJsonAsync(Path.Combine(directory, "conflict.json"), conflict, cancellationToken);
+        return conflict;
     }
 
     private string WorkspaceRoot(SlateWorkspaceRef workspace) =>

@@ -52,6 +52,20 @@ public sealed class LocalSlateStoreTests
         Assert.Null(await store.WriteServerRecordPreservingLocalAsync(server));
         Assert.Equal("Server title", (await store.ReadRecordAsync(SlateRecordKind.TaskCard, "card-1", workspace))!.Title);
         Assert.Equal(await File.ReadAllTextAsync(cardPath), await store.ReadBaseSnapshotAsync(SlateRecordKind.TaskCard, "card-1"));
+
+        // A local edit made while a server copy is written is kept on disk or set aside in a
+        // conflict, never overwritten.
+        for (var i = 0; i < 3; i++)
+        {
+            var edit = Card(workspace, "Edit", new()) with { Id = $"race-{i}" };
+            var localWrite = store.WriteRecordAsync(edit, "shell_edit", device.Id);
+            var serverConflict = await store.WriteServerRecordPreservingLocalAsync(server with { Id = edit.Id });
+            await localWrite;
+            if (serverConflict is null)
+            {
+                Assert.Equal("Edit", (await store.ReadRecordAsync(SlateRecordKind.TaskCard, edit.Id, workspace))!.Title);
+            }
+        }
     }
 
     [Fact]
