@@ -29,6 +29,10 @@ public sealed partial class MainWindow : Window
     private static readonly Uri ApiBaseUri = new(Environment.GetEnvironmentVariable("SLATE_API_URL") ?? "https://api.example");
     private static readonly Uri? IdentityToolkitUri = Environment.GetEnvironmentVariable("SLATE_IDENTITY_URL") is { } identity ? new Uri(identity) : null;
     /// <summary>
+    /// One HttpClient serves every API client this window makes, so connections are reused.
+    /// </summary>
+    private static readonly HttpClient SharedHttpClient = new();
+    /// <summary>
     /// These values must match the nav buttons' Tag strings. Any value not matched in the switches
     /// is treated as FeedItem.
     /// </summary>
@@ -128,8 +132,8 @@ public sealed partial class MainWindow : Window
     {
         // The browser sign-in needs no token, so the API client's provider always returns null.
         var client = new DesktopAuthClient(
-            new SlateApiClient(ApiBaseUri, ct => Task.FromResult<string?>(null), new HttpClientSlateTransport(new HttpClient())),
-            new HttpClientSlateTransport(new HttpClient()));
+            new SlateApiClient(ApiBaseUri, ct => Task.FromResult<string?>(null), new HttpClientSlateTransport(SharedHttpClient)),
+            new HttpClientSlateTransport(SharedHttpClient));
         var uri = client.CreateBrowserSignInUri("slate-windows");
         await Launcher.LaunchUriAsync(uri);
         StatusText.Text = "Opened Slate sign-in in your browser. Return here after sign-in.";
@@ -143,6 +147,14 @@ public sealed partial class MainWindow : Window
             var apiClient = CreateAuthenticatedApiClient();
             var bootstrap = new SlateBootstrapService(apiClient, store);
             var result = await bootstrap.BootstrapAsync();
+            // A workspace change drops the edit, as navigation does, so Save never writes the
+            // edited record's id into the other workspace.
+            if (result.Workspace != currentWorkspace)
+            {
+                EditTitle.Text = "";
+                EditBody.Text = "";
+                _editingRecordId = null;
+            }
             currentWorkspace = result.Workspace;
             store.EnsureWorkspace(currentWorkspace);
             // With no list from the server, only the bootstrapped workspace is offered.
@@ -179,7 +191,7 @@ public sealed partial class MainWindow : Window
         // The token is read on each request, so a sign-in after this client was made still
         // applies. It yields null when no session is saved.
         Func<CancellationToken, Task<string?>> accessToken = async ct => (await _tokenStore.ReadAsync(ct))?.IdToken;
-        return new SlateApiClient(ApiBaseUri, accessToken, new HttpClientSlateTransport(new HttpClient()));
+        return new SlateApiClient(ApiBaseUri, accessToken, new HttpClientSlateTransport(SharedHttpClient));
     }
 
     private async void OnSaveEditRecord(object sender, RoutedEventArgs e)
@@ -213,8 +225,8 @@ public sealed partial class MainWindow : Window
             string id = _editingRecordId ?? ("local-" + LocalSlateStore.ShortId());
             if (isEdit)
             {
-                // Kind comes from the current surface. This matches the edited record because
-                // navigation always clears _editingRecordId.
+                // Kind and workspace are the current ones. This matches the edited record because
+                // navigation and a workspace change always clear _editingRecordId.
                 SlateRecord existing = await store.ReadRecordAsync(kind, id, currentWorkspace);
                 if (existing?.FrontMatter != null)
                 {
@@ -249,8 +261,8 @@ public sealed partial class MainWindow : Window
         try
         {
             var client = new DesktopAuthClient(
-                new SlateApiClient(ApiBaseUri, _ => Task.FromResult<string?>(null), new HttpClientSlateTransport(new HttpClient())),
-                new HttpClientSlateTransport(new HttpClient()),
+                new SlateApiClient(ApiBaseUri, _ => Task.FromResult<string?>(null), new HttpClientSlateTransport(SharedHttpClient)),
+                new HttpClientSlateTransport(SharedHttpClient),
                 IdentityToolkitUri);
             var session = await client.ExchangeDesktopCodeAsync(code, "WindowsDesktop", "0.1.0.3");
             await _tokenStore.SaveAsync(session);
@@ -552,7 +564,9 @@ public sealed partial class MainWindow : Window
         {
             var record = records.First(r => r.Id == id);
             var card = CreateRecordCard(record);
-            card.Tapped += (_, __) => LoadIntoEditForm(record);
+            // The card's Tag holds its latest record, so a tap after an in-place update loads
+            // the current content.
+            card.Tapped += (_, __) => LoadIntoEditForm((SlateRecord)card.Tag);
             _liveCards[id] = card;
             ContentPanel.Children.Add(card);
         }
@@ -562,6 +576,7 @@ public sealed partial class MainWindow : Window
     {
         // Relies on the layout built by CreateRecordCard: title, body, then meta as the first
         // three children. Any other shape is left untouched.
+        border.Tag = record;
         if (border.Child is not StackPanel panel || panel.Children.Count < 3) return;
         if (panel.Children[0] is TextBlock title)
         {
@@ -589,7 +604,8 @@ public sealed partial class MainWindow : Window
             BorderBrush = CardBorderBrush,
             BorderThickness = new Thickness(1),
             Padding = new Thickness(14),
-            CornerRadius = new CornerRadius(6)
+            CornerRadius = new CornerRadius(6),
+            Tag = record
         };
 
         var stack = new StackPanel { Spacing = 6 };
@@ -724,6 +740,9 @@ public sealed partial class MainWindow : Window
         currentWorkspace = ws;
         store.EnsureWorkspace(currentWorkspace);
         WorkspaceText.Text = $"Workspace: {currentWorkspace.OrganizationSlug}/{currentWorkspace.WorkspaceSlug}";
+        EditTitle.Text = "";
+        EditBody.Text = "";
+        _editingRecordId = null;
         _liveCards.Clear();
         ContentPanel.Children.Clear();
         // Same restart as after Bootstrap. It keeps the existing session token rather than issuing
@@ -736,13 +755,14 @@ public sealed partial class MainWindow : Window
             mcpServer.Start();
         }
         // Bootstrap the new workspace from cloud so cards and data come along (not just header name change)
-        _availableWorkspaces = new List<SlateWorkspaceRef> { currentWorkspace };
+        // The listed workspaces stay offered when the bootstrap fails, so the user can switch back.
+        _availableWorkspaces = _availableWorkspaces.Contains(currentWorkspace) ? _availableWorkspaces : new List<SlateWorkspaceRef> { currentWorkspace };
         try
         {
             var apiClient = CreateAuthenticatedApiClient();
             var bootstrap = new SlateBootstrapService(apiClient, store);
             var result = await bootstrap.BootstrapAsync(currentWorkspace.OrganizationId, currentWorkspace.WorkspaceId);
-            // An empty workspace list from the server keeps the one-entry list rather than
+            // An empty workspace list from the server keeps the current list rather than
             // emptying it.
             if (result.AvailableWorkspaces != null && result.AvailableWorkspaces.Any())
             {
