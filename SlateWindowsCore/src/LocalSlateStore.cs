@@ -466,15 +466,15 @@ public sealed class LocalSlateStore
 
     private string RelativeDirectory(SlateRecordKind kind, SlateWorkspaceRef workspace)
     {
-        var t = Path.Combine("orgs", SafeSegment(workspace.OrganizationSlug), "workspaces", SafeSegment(workspace.WorkspaceSlug));
+        var baseDir = Path.Combine("orgs", SafeSegment(workspace.OrganizationSlug), "workspaces", SafeSegment(workspace.WorkspaceSlug));
         return kind switch
         {
-            SlateRecordKind.FeedItem => Path.Combine(t, "home", "feed"),
-            SlateRecordKind.TaskCard => Path.Combine(t, "board", "cards"),
-            SlateRecordKind.TaskList => Path.Combine(t, "board", "lists"),
-            SlateRecordKind.ChatMessage => Path.Combine(t, "chat", "threads", "general", "messages"),
-            SlateRecordKind.Notification => Path.Combine(t, "notifications"),
-            _ => t
+            SlateRecordKind.FeedItem => Path.Combine(baseDir, "home", "feed"),
+            SlateRecordKind.TaskCard => Path.Combine(baseDir, "board", "cards"),
+            SlateRecordKind.TaskList => Path.Combine(baseDir, "board", "lists"),
+            SlateRecordKind.ChatMessage => Path.Combine(baseDir, "chat", "threads", "general", "messages"),
+            SlateRecordKind.Notification => Path.Combine(baseDir, "notifications"),
+            _ => baseDir
         };
     }
 
