@@ -90,9 +90,8 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     var state = JsonSerializer.Deserialize<Dictionary<string, string>>(json, SlateJson.Options);
-                    if (state != null && state.TryGetValue("lastBootstrapAt", out var ba))
+                    if (state != null && state.TryGetValue("lastBootstrapAt", out lastBootstrapAt))
                     {
-                        lastBootstrapAt = ba;
                         StatusText.Text = $"Prior bootstrap: {lastBootstrapAt}";
                     }
                 }
@@ -337,7 +336,7 @@ public sealed partial class MainWindow : Window
             if (Directory.Exists(conflictsDir))
             {
                 var dirs = Directory.EnumerateDirectories(conflictsDir, "*", SearchOption.AllDirectories);
-                // Conflict folders follow SlateConflictPreservation naming: yyyyMMddHHmmss-hex (e.g. 20260604225907-1a2b)
+                // Conflict folders follow LocalSlateStore.CreateConflictAsync naming: yyyyMMddHHmmss-hex (e.g. 20260604225907-1a2b)
                 count = dirs.Count(d => System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(d), @"^\d{14}-[0-9a-f]+$"));
             }
             ConflictsText.Text = count > 0 ? $"Conflicts: {count} (tap Clear or inspect .slate/conflicts)" : "No conflicts";
