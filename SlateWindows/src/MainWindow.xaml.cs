@@ -515,12 +515,11 @@ public sealed partial class MainWindow : Window
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     Margin = new Thickness(0, 8, 0, 4)
                 };
-                var threadKey = g.Key;
                 // The thread header only chooses the thread for the next chat record written here.
                 // It does not filter the list.
                 threadLabel.Click += (_, __) =>
                 {
-                    _currentChatThread = threadKey;
+                    _currentChatThread = g.Key;
                     StatusText.Text = $"Chat thread selected: {_currentChatThread}.";
                 };
                 ContentPanel.Children.Add(threadLabel);
@@ -646,7 +645,7 @@ public sealed partial class MainWindow : Window
             if (record.FrontMatter.TryGetValue("lastSyncedAt", out var last) && !string.IsNullOrWhiteSpace(last))
                 parts.Add($"synced: {last.Substring(0, Math.Min(10, last.Length))}");
             if (record.FrontMatter.TryGetValue("source", out var src) && !string.IsNullOrWhiteSpace(src))
-                parts.Add($"{src}");
+                parts.Add(src);
         }
         parts.Add("(select to edit)");
         return string.Join("  ", parts);
@@ -728,8 +727,7 @@ public sealed partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Padding = new Thickness(2)
             };
-            var target = ws;
-            btn.Click += async (_, __) => await SwitchWorkspaceAsync(target);
+            btn.Click += async (_, __) => await SwitchWorkspaceAsync(ws);
             WorkspaceListPanel.Children.Add(btn);
         }
     }
