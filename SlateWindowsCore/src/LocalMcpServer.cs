@@ -80,7 +80,7 @@ public sealed class LocalMcpServer : IDisposable
             var request = JsonSerializer.Deserialize<LocalMcpToolRequest>(json, SlateJson.Options) ?? new LocalMcpToolRequest("", new Dictionary<string, string>());
             var response = await router.HandleAsync(request, cancellationToken);
             var outputJson = JsonSerializer.Serialize(response, SlateJson.Options);
-            var bytes = System.Text.Encoding.UTF8.GetBytes(outputJson);
+            var bytes = Encoding.UTF8.GetBytes(outputJson);
             context.Response.ContentType = "application/json";
             // A failed tool result maps to 400. Exceptions from parsing, the store or writing the
             // response fall through to the 500 below.
